@@ -4,6 +4,7 @@ using UnityEngine;
 using Il2CppScheduleOne.Money;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(SplitWallets.SwCore), "Split Wallets", "1.0.0", "Split Wallets")]
 namespace SplitWallets;
 
 /// <summary>

@@ -6,7 +6,7 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
-using WS_SW.FybCommon;
+using BELTEBEX.PrivonorCommon;
 
 namespace SplitWallets
 {
