@@ -380,6 +380,7 @@ namespace SplitWallets
         public static void Load()
         {
             Ledger.Clear(); Unpack(FortifyApi.GetData(SaveKey));
+            _loaded = true;
             ReadCfg(FortifyApi.GetData("wallets_cfg"));
             _lastCfg = null; // make the host's next share re-write these
             if (Ledger.Count > 0) { FortifyApi.Log($"Split Wallets: {Ledger.Count} wallet(s) loaded for this save."); }
