@@ -13,6 +13,9 @@ using Xunit;
 /// <summary>Plays the host's part through example/'s Host, with game time stepping at once.</summary>
 static class Play
 {
+    /// <summary>The loader starts the mod once in this process, as MelonLoader does; this is what it logged.</summary>
+    public static readonly string StartLog = Output(() => Host.Mod = Host.Load());
+
     public static void Start(params string[] args)
     {
         Host.Fast = true;

@@ -1,4 +1,3 @@
-using Example;
 using MelonLoader;
 using Xunit;
 
@@ -7,7 +6,7 @@ public class StartTests
     [Fact]
     public void TheLoaderStartsTheModWithItsSettings()
     {
-        var log = Play.Output(() => Host.Load());
+        var log = Play.StartLog;
         var cat = MelonPreferences.GetCategory("SplitWallets");
         Assert.True(cat.GetEntry<bool>("WalletAsBalance").Value);
         Assert.True(cat.GetEntry<bool>("ShowWallet").Value);
