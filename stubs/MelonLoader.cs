@@ -11,13 +11,7 @@ namespace MelonLoader
     public sealed class MelonInfoAttribute : Attribute
     {
         public Type SystemType { get; }
-        public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public MelonInfoAttribute(Type type, string name, string version, string author)
-        {
-            SystemType = type; Name = name; Version = version; Author = author;
-        }
+        public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; }
     }
 
     public abstract class MelonMod
@@ -54,7 +48,7 @@ namespace MelonLoader
 
     public static class MelonPreferences
     {
-        public const string FilePath = "UserData/MelonPreferences.cfg";
+        const string FilePath = "UserData/MelonPreferences.cfg";
         static readonly Dictionary<string, MelonPreferences_Category> Categories = new();
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name)
@@ -84,16 +78,15 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         readonly Dictionary<string, object> _entries = new();
 
-        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; DisplayName = displayName; }
+        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
             var saved = MelonPreferences.Saved(Identifier, identifier);
             var value = saved == null ? default_value : (T)Convert.ChangeType(saved, typeof(T), CultureInfo.InvariantCulture);
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Description = description, Value = value };
+            var entry = new MelonPreferences_Entry<T> { Value = value };
             _entries[identifier] = entry;
             return entry;
         }
@@ -103,7 +96,6 @@ namespace MelonLoader
 
     public class MelonPreferences_Entry<T>
     {
-        public string Identifier, DisplayName, Description;
         public T Value;
     }
 }

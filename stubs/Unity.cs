@@ -96,12 +96,11 @@ namespace UnityEngine
 
     public class AudioClip
     {
-        public string name;
         public int samples, channels, frequency;
         float[] _data;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            new AudioClip { samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
 
         public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
         {

@@ -116,12 +116,7 @@ public static class FortifyApi
     }
 
     /// <summary>The requests queued under this key, oldest first; the queue is emptied.</summary>
-    public static List<string> TakeRequests(string key)
-    {
-        var q = Queue(key);
-        Requests.Remove(key);
-        return q;
-    }
+    public static List<string> TakeRequests(string key) => Requests.Remove(key, out var q) ? q : new List<string>();
 
     public static void ShareState(string key, string value)
     {
