@@ -31,11 +31,8 @@ public static class FortifyApi
 
     public static void Init(MelonMod mod, string id, string name)
     {
-        if (_mod == null)
-        {
-            mod.HarmonyInstance.Patch(AccessTools.Method(typeof(SaveManager), nameof(SaveManager.Save)),
-                new HarmonyMethod(typeof(FortifyApi), nameof(OnSave)));
-        }
+        mod.HarmonyInstance.Patch(AccessTools.Method(typeof(SaveManager), nameof(SaveManager.Save)),
+            new HarmonyMethod(typeof(FortifyApi), nameof(OnSave)));
         _mod = mod;
         _id = id;
         MelonPreferences.CreateCategory(id, name);
@@ -66,7 +63,6 @@ public static class FortifyApi
         if (!_loaded && DataReady)
         {
             _loaded = true;
-            Data.Clear();
             var file = DataFile();
             if (file != null && File.Exists(file))
             {
