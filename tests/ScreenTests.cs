@@ -87,6 +87,7 @@ public class ScreenTests
         Assert.Equal(100, Wallet(Wallets.CrewId));
         Assert.True(Shows("Put $100 in the shared account."));
         Assert.Equal((true, false), (Button("-100").enabled, Button("-1k").enabled));
+        Assert.Equal((true, false), (Button("+100", 1).enabled, Button("+1k", 1).enabled));
         Click("+100", 1);
         Do("wait 1");
         Assert.Equal((800, 100), (Wallet("1"), Wallet("2")));
