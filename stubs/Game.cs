@@ -40,8 +40,8 @@ namespace Il2CppScheduleOne.Money
 
         static string BankFile()
         {
-            var lobby = Singleton<Lobby>.Instance?.LobbySteamID ?? CSteamID.Nil;
-            return lobby == CSteamID.Nil ? null : Path.Combine(SteamMatchmaking.Folder(lobby), "bank");
+            var folder = SteamMatchmaking.GameFolder();
+            return folder == null ? null : Path.Combine(folder, "bank");
         }
 
         public float onlineBalance

@@ -36,6 +36,13 @@ namespace Il2CppSteamworks
     {
         public static string Folder(CSteamID lobby) => Path.Combine(Path.GetTempPath(), "steam-lobby-" + lobby.m_SteamID);
 
+        /// <summary>The folder of the lobby the game is in, or null outside one.</summary>
+        internal static string GameFolder()
+        {
+            var lobby = Singleton<Lobby>.Instance?.LobbySteamID ?? CSteamID.Nil;
+            return lobby == CSteamID.Nil ? null : Folder(lobby);
+        }
+
         internal static void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -59,8 +66,8 @@ namespace Il2CppSteamworks
         /// <summary>The folder of messages to this player in the lobby the game is in, or null outside one.</summary>
         static string Inbox(CSteamID to)
         {
-            var lobby = Singleton<Lobby>.Instance?.LobbySteamID ?? CSteamID.Nil;
-            return lobby == CSteamID.Nil ? null : Path.Combine(SteamMatchmaking.Folder(lobby), "to-" + to);
+            var folder = SteamMatchmaking.GameFolder();
+            return folder == null ? null : Path.Combine(folder, "to-" + to);
         }
 
         static string Next()
