@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Networking;
 using Il2CppSteamworks;
 
 namespace Il2CppScheduleOne.DevUtilities
