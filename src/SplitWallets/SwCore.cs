@@ -192,9 +192,9 @@ public sealed class SwCore : MelonMod
         var players = Wallets.Present();
         bool host = !FortifyApi.IsGuest;
         float w = 620 * s;
-        // The height is 420, plus 62 when playing solo for the note, plus 54 per player row, with
-        // at least one row. For example, co-op with 3 players at scale 1 gives 420 + 162 = 582.
-        float h = (420 + (coop ? 0 : 62) + 54 * Mathf.Max(1, players.Count)) * s;
+        // The height is 448, plus 62 when playing solo for the note, plus 54 per player row, with
+        // at least one row. For example, co-op with 3 players at scale 1 gives 448 + 162 = 610.
+        float h = (448 + (coop ? 0 : 62) + 54 * Mathf.Max(1, players.Count)) * s;
         var rect = new Rect((Screen.width - w) * 0.5f, (Screen.height - h) * 0.5f, w, h);
         var blue = new Color(0.55f, 0.85f, 1f);
         var gold = new Color(1f, 0.85f, 0.45f);
