@@ -190,8 +190,8 @@ namespace SplitWallets
                 if (p.Length < 3 || !float.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || v <= 0f) { continue; }
                 Ledger.TryGetValue(p[0], out var from);
                 if (from < v) { Note($"{NameOf(p[0])} tried to give {Money(v)} but only has {Money(from)}"); continue; }
-                Ledger.TryGetValue(p[1], out var to);
                 Ledger[p[0]] = from - v;
+                Ledger.TryGetValue(p[1], out var to);
                 Ledger[p[1]] = to + v;
                 Note($"{NameOf(p[0])} gave {NameOf(p[1])} {Money(v)}");
             }
