@@ -50,7 +50,6 @@ public sealed class SwCore : MelonMod
             FortifyApi.Unloaded += Wallets.Reset;
             _ok = true;
             LoggerInstance.Msg("Split Wallets loaded. In co-op each player gets their own share of the bank; press " + _key + " to see everyone's wallet.");
-            return;
         }
         catch (System.Exception e)
         {
@@ -295,7 +294,7 @@ public sealed class SwCore : MelonMod
             Ui.Text(new Rect(row.x + 12 * s, row.y, 220 * s, 46 * s), name + (self ? " (you)" : ""), Mathf.RoundToInt(18 * s), Color.white, TextAnchor.MiddleLeft, true, true);
             Ui.Text(new Rect(row.x + 200 * s, row.y, 130 * s, 46 * s), M(v), Mathf.RoundToInt(18 * s), v < 0 ? new Color(1f, 0.5f, 0.5f) : new Color(0.6f, 1f, 0.6f), TextAnchor.MiddleRight, true, true);
             // In co-op, money can be given to anyone but yourself.
-            if (!self & coop)
+            if (!self && coop)
             {
                 float bx2 = row.x + 360 * s;
                 foreach (int amt in amounts)
