@@ -113,9 +113,9 @@ public static class Dev
 
     public static string Put(float amount)
     {
-        // The amount goes straight to Wallets.Crewed. The panel passes positive amounts to put
+        // The amount goes straight to Wallets.MoveToCrew. The panel passes positive amounts to put
         // money in and negative ones to take it out.
-        Wallets.Crewed(amount);
+        Wallets.MoveToCrew(amount);
         return $"requested {amount}";
     }
 

@@ -219,7 +219,7 @@ public sealed class SwCore : MelonMod
             // A "put in" button is enabled only when your wallet holds at least that amount.
             if (Ui.Button(new Rect(bx, y, 58 * s, 32 * s), "+" + K(amt), Wallets.Mine >= amt, false, Mathf.RoundToInt(14 * s)))
             {
-                Wallets.Crewed(amt);
+                Wallets.MoveToCrew(amt);
                 Say($"Put ${amt:N0} in the shared account.");
             }
 
@@ -233,7 +233,7 @@ public sealed class SwCore : MelonMod
             // A "take" button needs both Wallets.CanTake and enough money in the shared account.
             if (Ui.Button(new Rect(bx, y, 58 * s, 32 * s), "-" + K(amt), Wallets.CanTake && Wallets.Crew >= amt, false, Mathf.RoundToInt(14 * s)))
             {
-                Wallets.Crewed(-amt);
+                Wallets.MoveToCrew(-amt);
                 Say($"Took ${amt:N0} from the shared account.");
             }
 

@@ -353,7 +353,7 @@ namespace SplitWallets
         public static bool CanTake => !FortifyApi.IsGuest || AnyoneTakes;
 
         /// <summary>Moves between a player's wallet and the shared account. Positive puts money in, negative takes it out.</summary>
-        public static void Crewed(float amount)
+        public static void MoveToCrew(float amount)
         {
             if (Mathf.Abs(amount) < 0.5f) { return; }
             FortifyApi.SendRequest(TakeKey, MyId + "|" + amount.ToString(CultureInfo.InvariantCulture));
